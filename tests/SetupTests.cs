@@ -1,0 +1,68 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using Xunit;
+
+public class SetupTests : IDisposable
+{
+    static readonly Type Setup = Type.GetType("Setup, setup", true);
+    readonly string tmp = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+
+    public SetupTests() { Directory.CreateDirectory(tmp); }
+
+    public void Dispose() { Directory.Delete(tmp, true); }
+
+    static object Call(string name, params object[] args)
+    {
+        try { return Setup.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args); }
+        catch (TargetInvocationException x) { throw x.InnerException; }
+    }
+
+    static string WritePage(string dir, string html)
+    {
+        string app = Path.Combine(dir, "_internal", "app.html");
+        Directory.CreateDirectory(Path.GetDirectoryName(app));
+        File.WriteAllText(app, html);
+        return app;
+    }
+
+    int Silent(string workingFolder)
+    {
+        string exe = Path.Combine(tmp, "setup.exe");              // nothing of the engine beside it
+        if (!File.Exists(exe)) File.Copy(Setup.Assembly.Location, exe);
+        ProcessStartInfo psi = new ProcessStartInfo(exe, "/s");
+        psi.WorkingDirectory = workingFolder; psi.UseShellExecute = false;
+        using (Process p = Process.Start(psi)) { p.WaitForExit(); return p.ExitCode; }
+    }
+
+    [Fact]
+    public void SilentInstallPutsOneBlockBeforeTheLastBodyAndKeepsACleanCopy()
+    {
+        string page = "<html dir=\"rtl\"><body><script>var t = '</body>';</script><p>קווים</p></body></html>";
+        string pc = Path.Combine(tmp, "pc");
+        string app = WritePage(Path.Combine(pc, @"C:\Program Files\אוטובוסים"), page);
+        Assert.Equal(0, Silent(pc));
+        Assert.Equal(0, Silent(pc));
+        Assert.Equal(page.Insert(page.LastIndexOf("</body>"), (string)Call("Block")), File.ReadAllText(app));
+        string orig = Path.Combine(Path.GetDirectoryName(app), "app.before-ai.html");
+        Assert.Equal(page, File.ReadAllText(orig));
+        File.Delete(orig); Directory.CreateDirectory(orig);        // the clean copy can't be written
+        Assert.Equal(1, Silent(pc));
+        Assert.Equal(2, Silent(tmp));
+    }
+
+    [Fact]
+    public void InstallAndUninstallFollowThePageRules()
+    {
+        string block = (string)Call("Block");
+        string page = "<p>קווים</p><p>תחנות</p>";                  // no </body>, an old block inside
+        string app = WritePage(tmp, page.Insert(12, "<!-- OTOBUSIM-AI-START -->ישן<!-- OTOBUSIM-AI-END -->"));
+        Call("Install", tmp);
+        Assert.Equal(page + block, File.ReadAllText(app));
+        Assert.Equal(page, File.ReadAllText(Path.Combine(tmp, "_internal", "app.before-ai.html")));
+        Assert.True((bool)Call("Uninstall", tmp));
+        Assert.Equal(page, File.ReadAllText(app));
+        Assert.False((bool)Call("Uninstall", tmp));
+    }
+}

@@ -254,6 +254,7 @@ static class Setup
             try
             {
                 f.Cursor = Cursors.WaitCursor;
+                status.ForeColor = Color.FromArgb(62, 207, 110);
                 // Refresh paints the status before the blocking install runs on the UI thread.
                 status.Text = "מתקין..."; f.Refresh();
                 Install(dir);
@@ -276,8 +277,7 @@ static class Setup
             if (!CloseBusApp(f)) return;
             try
             {
-                // The status colour is not reset here, so after an earlier error the success text
-                // stays orange-red.
+                status.ForeColor = Color.FromArgb(62, 207, 110);
                 status.Text = Uninstall(dir) ? "✓ קו-AI הוסר מהתוכנה." : "קו-AI לא היה מותקן.";
             }
             catch (Exception x) { status.ForeColor = Color.OrangeRed; status.Text = "שגיאה: " + x.Message; }

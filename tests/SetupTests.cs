@@ -1,17 +1,48 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Threading;
+using Microsoft.Win32;
 using Xunit;
 
 public class SetupTests : IDisposable
 {
+    const string RUN = @"Software\Microsoft\Windows\CurrentVersion\Run";
     static readonly Type Setup = Type.GetType("Setup, setup", true);
     readonly string tmp = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
-    public SetupTests() { Directory.CreateDirectory(tmp); }
+    public SetupTests()
+    {
+        Directory.CreateDirectory(tmp);
+        Registry.CurrentUser.CreateSubKey(RUN).Close();         // as every Windows user has it
+    }
 
-    public void Dispose() { Directory.Delete(tmp, true); }
+    public void Dispose()
+    {
+        foreach (int id in Engines(tmp))
+            Process.GetProcessById(id).Kill();
+        Directory.Delete(tmp, true);
+    }
+
+    /// <summary>Ids of the processes that run from under the folder, also when their file is deleted.</summary>
+    static int[] Engines(string under)
+    {
+        return Process.GetProcesses().Where(p =>
+        {
+            try { return p.MainModule.FileName.StartsWith(under); }
+            catch { return false; }
+        }).Select(p => p.Id).ToArray();
+    }
+
+    static int StartedEngine(string under, int old)
+    {
+        for (int n = 0; n < 50; n++, Thread.Sleep(100))
+            foreach (int id in Engines(under))
+                if (id != old) return id;
+        throw new Exception("the engine did not start from " + under);
+    }
 
     static object Call(string name, params object[] args)
     {
@@ -64,5 +95,24 @@ public class SetupTests : IDisposable
         Assert.True((bool)Call("Uninstall", tmp));
         Assert.Equal(page, File.ReadAllText(app));
         Assert.False((bool)Call("Uninstall", tmp));
+    }
+
+    [Fact]
+    public void InstallRunsTheEngineFromTheProgramAndUninstallTakesItAway()
+    {
+        WritePage(tmp, "<body></body>");
+        string ai = Path.Combine(tmp, "_internal", "ai");
+        Call("Install", tmp);
+        Assert.True(File.Exists(Path.Combine(ai, "מנוע", "model.gguf")));
+        using (RegistryKey k = Registry.CurrentUser.OpenSubKey(RUN))
+            Assert.Equal("\"" + Path.Combine(ai, "OtobusimAI.exe") + "\" serve", k.GetValue("KoAI"));
+        int first = StartedEngine(ai, 0);
+        Call("Install", tmp);                                     // over the running engine
+        Assert.Equal(new[] { StartedEngine(ai, first) }, Engines(ai));
+        Assert.True((bool)Call("Uninstall", tmp));
+        Assert.Empty(Engines(ai));
+        Assert.False(Directory.Exists(ai));
+        using (RegistryKey k = Registry.CurrentUser.OpenSubKey(RUN))
+            Assert.Null(k.GetValue("KoAI"));
     }
 }

@@ -1,9 +1,11 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
 
@@ -114,5 +116,41 @@ public class SetupTests : IDisposable
         Assert.False(Directory.Exists(ai));
         using (RegistryKey k = Registry.CurrentUser.OpenSubKey(RUN))
             Assert.Null(k.GetValue("KoAI"));
+    }
+
+    static Form Opened(int count)
+    {
+        for (int n = 0; n < 100; n++, Thread.Sleep(100))
+            if (Application.OpenForms.Count == count && Application.OpenForms[count - 1].Visible)
+                return Application.OpenForms[count - 1];
+        throw new Exception("no window number " + count);
+    }
+
+    [Fact]
+    public void WindowShowsTheProgramAndEachResultAfterAFailureInGreen()
+    {
+        string pc = Path.Combine(tmp, "pc"), dir = @"C:\Program Files\אוטובוסים", cwd = Environment.CurrentDirectory;
+        string orig = Path.Combine(Path.GetDirectoryName(WritePage(Path.Combine(pc, dir), "<body></body>")), "app.before-ai.html");
+        Directory.CreateDirectory(orig);                           // the first Install fails
+        Environment.CurrentDirectory = pc;
+        Thread ui = new Thread(() => Call("Main", (object)new string[0]));
+        ui.IsBackground = true; ui.SetApartmentState(ApartmentState.STA); ui.Start();
+        Form f = Opened(1);
+        Control[] c = (Control[])f.Invoke((Func<Control[]>)(() => f.Controls.Cast<Control>().ToArray()));
+        Assert.Equal("נמצאה תוכנת האוטובוסים: " + dir, c[2].Text);
+        Func<Color> status = () => (Color)f.Invoke((Func<Color>)(() => c[5].ForeColor));
+        Action install = ((Button)c[3]).PerformClick, remove = ((Button)c[4]).PerformClick;
+        f.Invoke(install);
+        Assert.Equal(Color.OrangeRed, status());
+        f.Invoke(remove);                                          // "was not installed"
+        Assert.Equal(Color.FromArgb(62, 207, 110), status());
+        f.Invoke(install);
+        Directory.Delete(orig);
+        f.BeginInvoke(install);
+        Form asked = Opened(2);                                    // "open the bus program now?"
+        Assert.Equal(Color.FromArgb(62, 207, 110), status());
+        f.Invoke((Action)(() => asked.DialogResult = DialogResult.Yes));   // Yes closes the window
+        ui.Join();
+        Environment.CurrentDirectory = cwd;
     }
 }
